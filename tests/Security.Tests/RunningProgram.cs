@@ -31,8 +31,6 @@ namespace BrataVex.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             });
-            start.OutputDataReceived += (s, e) => { };
-            start.ErrorDataReceived += (s, e) => { };
             start.BeginOutputReadLine();
             start.BeginErrorReadLine();
             // The start builds the program first; wait until it has synced the endpoint IDs.
