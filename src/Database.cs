@@ -39,7 +39,7 @@ namespace BrataVex
                 // wrong characters are taken.
                 if (line.Contains(this.SERVERNAMESTRING))
                 {
-                    server_name += line.Substring(this.SERVERNAMESTRING.Length);
+                    server_name = "127.0.0.1\\" + line.Substring(this.SERVERNAMESTRING.Length);
                     char[] charArray = server_name.ToCharArray();
                     // Here server_name always holds at least the prefix, so indexing its last
                     // character cannot go out of range.

@@ -44,13 +44,12 @@ namespace BrataVex
                         foreach (var item in myIDList.Values)
                         {
                             // For IDs a, b this builds ",\"a\",\"b". Trimming quotes, then commas,
-                            // then wrapping gives ["a","b"]. With no endpoints the result is ["\"]
-                            // rather than an empty list.
+                            // then wrapping gives ["a","b"]. With no endpoints the result is [].
                             sIDList += "\",\"" + item;
                         }
                         sIDList = sIDList.Trim(new char[] { '"' });
                         sIDList = sIDList.Trim(new char[] { ',' });
-                        sIDList = "[" + sIDList + "\"]";
+                        sIDList = sIDList.Length == 0 ? "[]" : "[" + sIDList + "\"]";
                         GenerateSummaryReport(mySecurity, sIDList);
                     }
 
@@ -125,7 +124,7 @@ namespace BrataVex
                         // The unzip tool receives the comma-separated file names as a single
                         // argument. It still starts when every report was skipped, in which case
                         // that argument is empty.
-                        System.Diagnostics.Process.Start("C:\\Program Files (x86)\\SeldaNor\\CACmanager\\App\\unzip\\unzipfile.exe", outputName);
+                        System.Diagnostics.Process.Start("C:\\Program Files (x86)\\SeldaNor\\CACmanager\\App\\unzip\\unzipfile.exe", outputName).Dispose();
                         System.Threading.Thread.Sleep(1000);
                     }
 
@@ -181,7 +180,7 @@ namespace BrataVex
             }
             ////unzip the file and update
             outputName = outputName.Trim(new char[] { ',' });
-            System.Diagnostics.Process.Start("C:\\Program Files (x86)\\SeldaNor\\CACmanager\\App\\unzip\\unzipfile.exe", outputName);
+            System.Diagnostics.Process.Start("C:\\Program Files (x86)\\SeldaNor\\CACmanager\\App\\unzip\\unzipfile.exe", outputName).Dispose();
             // A longer pause than the per-device one, giving the unzip process time before the
             // loop continues.
             System.Threading.Thread.Sleep(10000);
