@@ -14,7 +14,7 @@ namespace BrataVex
         public static string APIKey;
         public static string ScanType;
         public static string ReportType;
-        public static int[] ScanTypeList;
+        public static int[] ReportTypeList;
         public static string ServerSolution;
         public static List<string> ScanTaskList;
     }

@@ -16,7 +16,7 @@ namespace BrataVex
             myDB.ReadDBParameters();
             // These report types are requested in this order for each device and for the summary
             // report.
-            GlobalVariable.ScanTypeList = new int[5] { 12, 1, 3, 5, 9};
+            GlobalVariable.ReportTypeList = new int[5] { 12, 1, 3, 5, 9};
 
             List<string> myList;
             string device;
@@ -79,10 +79,10 @@ namespace BrataVex
 
                         //generte report base on typelist
                         string outputName = "";
-                        for (int j = 0; j < GlobalVariable.ScanTypeList.Length; j++)
+                        for (int j = 0; j < GlobalVariable.ReportTypeList.Length; j++)
                         {
                             string reportIDReturned = "";
-                            mySecurity.CreateReport("[\"" + device + "\"]", GlobalVariable.ScanTypeList[j], ref reportIDReturned);
+                            mySecurity.CreateReport("[\"" + device + "\"]", GlobalVariable.ReportTypeList[j], ref reportIDReturned);
 
                             //retry 8 times and then abort
                             string fileReturned = "";
@@ -107,7 +107,7 @@ namespace BrataVex
                             string sNow = now.ToString("yyyyMMddHHmmssfff");
                             // The millisecond UTC timestamp keeps repeated downloads from
                             // overwriting one another.
-                            string filename = "Report-" + device + "-" + GlobalVariable.ScanTypeList[j].ToString() + "-" + sNow + ".zip";
+                            string filename = "Report-" + device + "-" + GlobalVariable.ReportTypeList[j].ToString() + "-" + sNow + ".zip";
                             mySecurity.DownloadFiles(fileReturned, filename);
                             outputName = outputName + filename + ",";
                         }
@@ -150,10 +150,10 @@ namespace BrataVex
         public void GenerateSummaryReport(SecurityAPI myAPI, string EndpointList)
         {
             string outputName = "";
-            for (int j = 0; j < GlobalVariable.ScanTypeList.Length; j++)
+            for (int j = 0; j < GlobalVariable.ReportTypeList.Length; j++)
             {
                 string reportIDReturned = "";
-                myAPI.CreateReport(EndpointList, GlobalVariable.ScanTypeList[j], ref reportIDReturned);
+                myAPI.CreateReport(EndpointList, GlobalVariable.ReportTypeList[j], ref reportIDReturned);
 
                 //retry 8 times and then abort
                 string fileReturned = "";
@@ -174,7 +174,7 @@ namespace BrataVex
 
                 DateTimeOffset now = DateTime.UtcNow;
                 string sNow = now.ToString("yyyyMMddHHmmssfff");
-                string filename = "General-Report-" + GlobalVariable.ScanTypeList[j].ToString() + "-" + sNow + ".zip";
+                string filename = "General-Report-" + GlobalVariable.ReportTypeList[j].ToString() + "-" + sNow + ".zip";
                 myAPI.DownloadFiles(fileReturned, filename);
                 outputName = outputName + filename + ",";
             }
