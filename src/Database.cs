@@ -46,8 +46,7 @@ namespace BrataVex
                     if (charArray[server_name.Length - 1] == '\n')
                         charArray[(server_name.Length - 1)] = '\0';
 
-                    string s = new string(charArray);
-                    server_name = s;
+                    server_name = new string(charArray);
                 }
 
                 if (line.Contains(this.DATABASENAMESTRING))
@@ -60,8 +59,7 @@ namespace BrataVex
                     if (database_name.Length > 0 && charArray[database_name.Length - 1] == '\n')
                         charArray[(database_name.Length - 1)] = '\0';
 
-                    string s = new string(charArray);
-                    database_name = s;
+                    database_name = new string(charArray);
                 }
             }
             // An empty or absent database name is the only failure reported; a missing server line
